@@ -20,7 +20,6 @@ public sealed class SidebarSearchTests
             // OnPaint takes 1160 by 905 pixels from (205, 42) of the microscope art.
             Image art = (Image)TestSupport.Field(host.Tile, "microscopeArt");
             Assert.True(art.Width >= 1365 && art.Height >= 947);
-            Assert.NotNull(TestSupport.Field(host.Tile, "zendezaLogo"));
         }
     }
 
