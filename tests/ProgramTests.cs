@@ -8,12 +8,7 @@ public sealed class ProgramTests
 {
     private static byte[] Resource(string name)
     {
-        using (Stream stream = typeof(Program).Assembly.GetManifestResourceStream(name))
-        using (MemoryStream buffer = new MemoryStream())
-        {
-            stream.CopyTo(buffer);
-            return buffer.ToArray();
-        }
+        return (byte[])TestSupport.Call(typeof(Program), null, "ReadResource", name);
     }
 
     [Fact]
