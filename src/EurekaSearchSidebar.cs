@@ -136,8 +136,12 @@ internal sealed class SearchForm : Form
             foreach (Process candidate in matches)
             {
                 // Processes with the same name but a different executable are skipped, so only the
-                // bundled copy is controlled.
-                if (!string.Equals(candidate.MainModule.FileName, exePath, StringComparison.OrdinalIgnoreCase))
+                // bundled copy is controlled. One whose module cannot be read (elevated or another
+                // account's) is not the copy this program started, so it is skipped too.
+                string candidatePath;
+                try { candidatePath = candidate.MainModule.FileName; }
+                catch (System.ComponentModel.Win32Exception) { continue; }
+                if (!string.Equals(candidatePath, exePath, StringComparison.OrdinalIgnoreCase))
                     continue;
                 candidate.Refresh();
                 if (existing == null)
@@ -314,12 +318,15 @@ internal sealed class SearchForm : Form
         Native.Point panelRelativePosition = RelativePosition(parent, panelBounds);
         int width = headerBounds.Right - headerBounds.Left;
         int panelHeight = panelBounds.Bottom - panelBounds.Top;
+        // While this panel is still shifted, its unshifted height is the snapshot; measuring the
+        // shifted one would undo the tile on one tick and attach it again on the next.
+        int unshiftedHeight = attachedPanel == panel && panelHeight == panelAdjustedHeight ? panelOriginalHeight : panelHeight;
 
         // The tile is attached only when the header fits inside the panel and the panel stays
         // taller than the shift plus the header once shifted. Otherwise any earlier shift is
         // undone and no tile is shown.
         if (width < 160 || width > panelClient.Right || headerRelativePosition.X < 0 ||
-            headerRelativePosition.Y < 0 || panelHeight <= shift + headerRelativePosition.Y + headerHeight)
+            headerRelativePosition.Y < 0 || unshiftedHeight <= shift + headerRelativePosition.Y + headerHeight)
         {
             RestoreSidebar();
             return;
