@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Net;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -196,8 +195,7 @@ internal sealed class SearchForm : Form
 
         // TB_GETSTATE returns -1 when the toolbar has no button with command 3038. The button is
         // hidden only when it exists and the hidden flag (0x8) is not already set.
-        IntPtr dotsState = Native.SendMessage(toolbar, 0x0412, new IntPtr(3038), IntPtr.Zero); // TB_GETSTATE
-        int dotsFlags = dotsState.ToInt32();
+        int dotsFlags = Native.SendMessage(toolbar, 0x0412, new IntPtr(3038), IntPtr.Zero).ToInt32(); // TB_GETSTATE
         if (dotsFlags >= 0 && (dotsFlags & 0x8) == 0)
             Native.SendMessage(toolbar, 0x0404, new IntPtr(3038), new IntPtr(1)); // TB_HIDEBUTTON
 
