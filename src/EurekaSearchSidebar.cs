@@ -400,7 +400,7 @@ internal sealed class SearchForm : Form
             panelOriginalY + headerRelativePosition.Y,
             width,
             tileSize,
-            0x0050 | 0x0010);
+            0x0010 | 0x0040);
     }
 
     private IntPtr FindSettingsDialog()
